@@ -44,7 +44,7 @@ sealed class Biquad
 		var c = Math.Cos(w);
 		// Alpha for a shelf slope of 1, where the cookbook square root reduces to √2. For -3 dB, A
 		// = 10^(-0.075) ≈ 0.84.
-		var al = Math.Sin(w) / 2 * Math.SQRT2;
+		var al = Math.Sin(w) / 2 * Math.Sqrt(2);
 		var b = 2 * Math.Sqrt(a) * al;
 		return new(
 			a * (a + 1 + (a - 1) * c + b),

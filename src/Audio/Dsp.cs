@@ -20,7 +20,7 @@ internal static class Dsp
 		// Maps pan -1..1 to an angle of 0..π/2. The √2 factor gives (1, 1) at centre and (√2, 0)
 		// hard left, and total power stays constant because cos² + sin² = 1.
 		var a = (Math.Clamp(pan, -1, 1) + 1) * Math.PI / 4;
-		return (Math.Cos(a) * Math.SQRT2, Math.Sin(a) * Math.SQRT2);
+		return (Math.Cos(a) * Math.Sqrt(2), Math.Sin(a) * Math.Sqrt(2));
 	}
 
 	/// <summary>A damped resonant mode fed by an excitation: y[n] = x[n] + 2r·cosθ·y[n-1] - r²·y[n-2].</summary>

@@ -6,7 +6,7 @@
  * is the frame now audible, and voice starts are set against it.
  */
 using System.Runtime.CompilerServices;
-using EyeRest.Interop.Native;
+using static EyeRest.Interop.Native;
 
 namespace EyeRest.Audio;
 

@@ -46,7 +46,7 @@ public partial class SettingsWindow
             Sample.BackdropImage.Source = TimerBackground.SampleGlass();
             Sample.Enso.Progress = 0.045;
             Sample.Enso.Seed = 5;
-            foreach (var item in TimerBackground.All)
+            foreach (var item in TimerBackground.All.Prepend(TimerBackground.Glass))
             {
                 var radio = new System.Windows.Controls.RadioButton
                 {
@@ -66,7 +66,7 @@ public partial class SettingsWindow
 
         if (show)
         {
-            Sample.ResetNumerals(_app.Settings.Current.BreakSeconds.ToString(), 66, animate: true);
+            Sample.ResetNumerals(_app.Settings.Current.BreakSeconds.ToString(), 66, visible: true);
             BackButton.Focus();
         }
         else

@@ -72,7 +72,7 @@ public static class ThemeManager
         r["TileEdge"] = Freeze(new SolidColorBrush(dark ? Color.FromArgb(48, 255, 255, 255)
             : Color.FromArgb(26, 0, 0, 0)));
         // Continuous monochrome film — straight luminance noise reads as film.
-        r["TileGrain"] = Textures.Grain(ink, intensity: 42, opacity: dark ? 0.12 : 0.08);
+        r["TileGrain"] = Textures.Grain(ink, seed: 42, strength: dark ? 0.12 : 0.08);
 
         r["ShadowColor"] = dark ? Colors.Black : Color.FromRgb(32, 32, 32);
         r["ShadowOpacity"] = dark ? 0.55 : 0.22;

@@ -77,10 +77,10 @@ public partial class TileWindow : Window
         Tile.SkipButton.HoldStarted += (_, _) => SkipHoldStarted?.Invoke();
 
         Tile.SnoozeButton.MouseEnter += (_, _) =>
-            Tile.SetCaption($"SNOOZE {settings.Current.SnoozeMinutes} MIN", show: true);
-        Tile.SnoozeButton.MouseLeave += (_, _) => Tile.SetCaption("", show: false);
-        Tile.SkipButton.MouseEnter += (_, _) => Tile.SetCaption("HOLD TO SKIP", show: true);
-        Tile.SkipButton.MouseLeave += (_, _) => Tile.SetCaption("", show: false);
+            Tile.SetCaption($"SNOOZE {settings.Current.SnoozeMinutes} MIN", visible: true);
+        Tile.SnoozeButton.MouseLeave += (_, _) => Tile.SetCaption("", visible: false);
+        Tile.SkipButton.MouseEnter += (_, _) => Tile.SetCaption("HOLD TO SKIP", visible: true);
+        Tile.SkipButton.MouseLeave += (_, _) => Tile.SetCaption("", visible: false);
 
         // These events are static, so they keep the window reachable until Retire removes the
         // handlers.
@@ -161,7 +161,7 @@ public partial class TileWindow : Window
 
         Tile.Enso.Progress = 0;
         Tile.Enso.Seed = ensoSeed;
-        Tile.ResetNumerals("", numeralHeight);
+        Tile.ResetNumerals("", numeralHeight, visible: false);
         // A running animation overrides local values, so it is cleared first or the opacity of 0
         // below would not take effect.
         Tile.Controls.BeginAnimation(OpacityProperty, null);
@@ -238,8 +238,8 @@ public partial class TileWindow : Window
         _interactive = true;
         _hoverTimer.Start();
 
-        Tile.FadeTo(number, numeralHeight, fadeIn: true);
-        Tile.SetPrompt(line, show: true);
+        Tile.FadeTo(number, numeralHeight, fromBlank: true);
+        Tile.SetPrompt(line, visible: true);
     }
 
     public void EndInteraction()

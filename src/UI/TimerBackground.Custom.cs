@@ -63,7 +63,7 @@ internal sealed record TimerBackground(string Id, string Name, string Descriptio
     ];
 
     /// <summary>What the settings call the person's own photo.</summary>
-    public static TimerBackground? Custom { get; private set; }
+    public static TimerBackground? Custom { get; private set; } = CustomImage.Load() is { } photo ? FromPhoto(photo) : null;
 
     private static TimerBackground FromPhoto(BitmapSource image) => new(
         Id: CustomId,
