@@ -3,9 +3,9 @@
  * and a body line, and the last page shows an animated ensō instead of the figure. The index in
  * _page drives everything: Next and the keys move it forward, Show swaps the page content either
  * at once or behind a blur-and-fade, and ShowPage fills the named XAML elements from the Pages
- * table. Every way out, whether the Done button, the close button, Escape or the last page's main
- * button, goes through Finish, which marks onboarding as done. Only the last page's main button
- * also starts a break.
+ * table. Every way out, whether the Done button, the close button, Escape, the title bar or the
+ * last page's main button, closes the window, and closing marks onboarding as done. Only the last
+ * page's main button also starts a break.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -54,6 +54,7 @@ public partial class OnboardingWindow : Window
         NextButton.Click += (_, _) => Next();
         SecondaryButton.Click += (_, _) => Finish(tryNow: false);
         CloseButton.Click += (_, _) => Finish(tryNow: false);
+        Closing += (_, _) => _app.Settings.Update(s => s.OnboardingDone = true);
         KeyDown += (_, e) =>
         {
             // Right and Enter both advance, and on the last page they start a break just as the
@@ -156,9 +157,7 @@ public partial class OnboardingWindow : Window
 
     private void Finish(bool tryNow)
     {
-        // Onboarding is marked done on every way out before the window closes. The break starts
-        // only after Close has run.
-        _app.Settings.Update(s => s.OnboardingDone = true);
+        // Closing marks onboarding as done. The break starts only after Close has run.
         Close();
         if (tryNow) _app.Scheduler.TakeBreakNow();
     }

@@ -46,7 +46,9 @@ public partial class TrayFlyout : Window
 
         s.Changed += Refresh;
         _timer.Tick += (_, _) => Refresh();
-        Loaded += (_, _) => { PlaceInCorner(); _timer.Start(); };
+        // The height follows the rows that Refresh shows, so every new size is placed again.
+        SizeChanged += (_, _) => PlaceInCorner();
+        Loaded += (_, _) => _timer.Start();
         Deactivated += (_, _) => { if (!_closing) Close(); };
         Closing += (_, _) => _closing = true;
         Closed += (_, _) =>
