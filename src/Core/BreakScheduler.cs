@@ -96,6 +96,9 @@ public sealed class BreakScheduler : IDisposable
         _lastTick = now;
         // A wall clock set backwards yields a negative delta, which is counted as no time at all.
         if (dt < TimeSpan.Zero) dt = TimeSpan.Zero;
+        // The timer keeps firing while the session is locked or disconnected: that time is not
+        // counted and no break begins while nobody is there; OnBack settles the absence.
+        if (_awaySince is not null) return;
 
         // A huge gap means the process was suspended (debugger, laptop sleep)
         // without us hearing about it. If that gap was a full break's length,
