@@ -20,7 +20,7 @@ sealed class Biquad
 	private static (double C, double Alpha) Prep(double f, double q)
 	{
 		// Clamps the frequency to 0.49 × 48,000 = 23,520 Hz so that w stays below π.
-		var w = 2 * Math.PI * Math.Min(f, 0.49 * 48_000) / 48_000;
+		var w = 2 * Math.PI * Math.Min(f, 0.49 * Mixer.Rate) / Mixer.Rate;
 		return (Math.Cos(w), Math.Sin(w) / (2 * q));
 	}
 
@@ -40,7 +40,7 @@ sealed class Biquad
 	public static Biquad HighShelf(double f, double db)
 	{
 		var a = Math.Pow(10, db / 40);
-		var w = 2 * Math.PI * f / 48_000;
+		var w = 2 * Math.PI * f / Mixer.Rate;
 		var c = Math.Cos(w);
 		// Alpha for a shelf slope of 1, where the cookbook square root reduces to √2. For -3 dB, A
 		// = 10^(-0.075) ≈ 0.84.

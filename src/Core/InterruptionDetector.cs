@@ -103,7 +103,7 @@ internal static class InterruptionDetector
         if (!GetWindowRect(hwnd, out RECT win)) return false;
         // The window's own monitor is used, so on multi-monitor setups a window filling a
         // secondary screen still counts.
-        IntPtr monitor = MonitorFromWindow(hwnd, 2 /* MONITOR_DEFAULTTONEAREST */);
+        IntPtr monitor = MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST);
         var info = new MONITORINFO { cbSize = Marshal.SizeOf<MONITORINFO>() };
         if (!GetMonitorInfo(monitor, ref info)) return false;
         RECT screen = info.rcMonitor;

@@ -66,7 +66,7 @@ public partial class SettingsWindow
 
         if (show)
         {
-            Sample.ResetNumerals(_app.Settings.Current.BreakSeconds.ToString(), 66, visible: true);
+            Sample.ResetNumerals(_app.Settings.Current.BreakSeconds.ToString(), BreakWidget.NumeralHeight, visible: true);
             BackButton.Focus();
         }
         else

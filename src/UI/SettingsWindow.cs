@@ -39,10 +39,10 @@ public partial class SettingsWindow
         DeferToggle.IsChecked = s.DeferDuringFullscreen || s.DeferDuringCalls;
         StartupToggle.IsChecked = s.StartWithWindows;
         // A button at its limit is disabled, matching the ranges the click handlers clamp to.
-        IntervalDown.IsEnabled = s.IntervalMinutes > 5;
-        IntervalUp.IsEnabled = s.IntervalMinutes < 90;
-        BreakDown.IsEnabled = s.BreakSeconds > 10;
-        BreakUp.IsEnabled = s.BreakSeconds < 60;
+        IntervalDown.IsEnabled = s.IntervalMinutes > AppSettings.MinInterval;
+        IntervalUp.IsEnabled = s.IntervalMinutes < AppSettings.MaxInterval;
+        BreakDown.IsEnabled = s.BreakSeconds > AppSettings.MinBreak;
+        BreakUp.IsEnabled = s.BreakSeconds < AppSettings.MaxBreak;
         IdleCaption.Text = $"Leaving the keyboard for {s.BreakSeconds} seconds or more resets the timer.";
         LoadStats();
         _loading = false;

@@ -68,10 +68,10 @@ public partial class SettingsWindow : Window
 
         // The interval moves through Next within 5 to 90 minutes. The break length moves in plain
         // steps of 5 seconds within 10 to 60, so 60 + 5 clamps back to 60.
-        IntervalDown.Click += (_, _) => Step(s => s.IntervalMinutes = Next(s.IntervalMinutes, -1, 5, 90));
-        IntervalUp.Click   += (_, _) => Step(s => s.IntervalMinutes = Next(s.IntervalMinutes,  1, 5, 90));
-        BreakDown.Click    += (_, _) => Step(s => s.BreakSeconds    = Math.Clamp(s.BreakSeconds - 5, 10, 60));
-        BreakUp.Click      += (_, _) => Step(s => s.BreakSeconds    = Math.Clamp(s.BreakSeconds + 5, 10, 60));
+        IntervalDown.Click += (_, _) => Step(s => s.IntervalMinutes = Next(s.IntervalMinutes, -1, AppSettings.MinInterval, AppSettings.MaxInterval));
+        IntervalUp.Click   += (_, _) => Step(s => s.IntervalMinutes = Next(s.IntervalMinutes,  1, AppSettings.MinInterval, AppSettings.MaxInterval));
+        BreakDown.Click    += (_, _) => Step(s => s.BreakSeconds    = Math.Clamp(s.BreakSeconds - 5, AppSettings.MinBreak, AppSettings.MaxBreak));
+        BreakUp.Click      += (_, _) => Step(s => s.BreakSeconds    = Math.Clamp(s.BreakSeconds + 5, AppSettings.MinBreak, AppSettings.MaxBreak));
 
         FullScreenWarning.Checked += (_, _) => Save(s => s.CornerWarning = false, Cue.Click);
         CornerWarning.Checked     += (_, _) => Save(s => s.CornerWarning = true,  Cue.Click);

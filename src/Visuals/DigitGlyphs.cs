@@ -106,7 +106,7 @@ public static class DigitGlyphs
         // Characters other than digits and the colon get no ink, only a fixed advance of 40.
         if (c is < '0' or > '9') return new DigitGlyph(Geometry.Empty, 40);
 
-        const double sx = 0.8547008547008548;
+        const double sx = 1 / Contrast;
         var sk = new Skeleton(sx);
         // Matches the 96-unit skeleton width; only '1' narrows it.
         var advance = 96.0;

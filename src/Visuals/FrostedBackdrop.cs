@@ -120,7 +120,7 @@ public sealed class FrostedBackdrop : IDisposable
         var old = Native.SelectObject(mem, dib);
         try
         {
-            Native.BitBlt(mem, 0, 0, w, h, screen, x, y, 0x00CC0020);
+            Native.BitBlt(mem, 0, 0, w, h, screen, x, y, Native.SRCCOPY);
             // Buffers are reallocated only when the pixel count changes, which keeps _gray the
             // same length as the bitmap written below.
             if (_work.Length != bw * bh)
