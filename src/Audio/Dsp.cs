@@ -98,15 +98,15 @@ internal static class Dsp
 	/// </summary>
 	private sealed class AllPass(int length, double gain)
 	{
-		double kn = gain;
+		private readonly double _gain = gain;
 		private readonly double[] _buf = new double[length];
 		private int _i;
 
 		public double Process(double x)
 		{
 			var w = _buf[_i];
-			var y = -kn * x + w;
-			_buf[_i] = x + kn * y;
+			var y = -_gain * x + w;
+			_buf[_i] = x + _gain * y;
 			_i = (_i + 1) % _buf.Length;
 			return y;
 		}

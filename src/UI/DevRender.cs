@@ -40,11 +40,11 @@ internal static class DevRender
             var tag = dark ? "dark" : "light";
             Save(Path.Combine(dir, $"digits-{tag}.png"), Digits(), 2);
             Save(Path.Combine(dir, $"tile-{tag}.png"), TileSheet(), 2);
-            var w = new BreakTile();
-            w.BackdropImage.Source = TimerBackground.SampleGlass();
-            w.WarningLine.Text = "Your eyes will thank you.";
-            w.Warning.Visibility = Visibility.Visible;
-            Save(Path.Combine(dir, $"warning-{tag}.png"), w, 2);
+            var warning = new BreakTile();
+            warning.BackdropImage.Source = TimerBackground.SampleGlass();
+            warning.WarningLine.Text = "Your eyes will thank you.";
+            warning.Warning.Visibility = Visibility.Visible;
+            Save(Path.Combine(dir, $"warning-{tag}.png"), warning, 2);
             Save(Path.Combine(dir, $"curtain-{tag}.png"), Curtain(dark), 1.5);
 
             // The services live for one pass only and are disposed at the end of each loop
@@ -147,7 +147,7 @@ internal static class DevRender
         var res = Application.Current.Resources;
         var shot = new StackPanel { Orientation = Orientation.Horizontal };
         shot.Background = FakeDesktop();
-        (double progress, string numeral, double minutes, bool hold)[] states =
+        (double progress, string numeral, double height, bool hold)[] states =
             [(0.06, "20", 66, true), (0.45, "11", 66, false), (0.86, "3", 66, false), (1, "", 66, false)];
         // Every tile gets the same Seed, so the four tiles differ only in the fields of their
         // state.
@@ -157,7 +157,7 @@ internal static class DevRender
             var tile = new BreakTile { Margin = new Thickness(28) };
             tile.Enso.Seed = seed;
             // The last state has an empty numeral, so the third argument is false for it only.
-            tile.ResetNumerals(s.numeral, s.minutes, s.numeral != "");
+            tile.ResetNumerals(s.numeral, s.height, s.numeral != "");
             tile.Prompt.Text = "Your eyes will thank you.";
             // The prompt is visible only in the first state, the one with hold set.
             tile.Prompt.Opacity = s.hold ? 1 : 0;

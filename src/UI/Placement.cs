@@ -89,18 +89,18 @@ internal static class Placement
         {
             // Only the bottom and right edges are checked; auto-hide bars on the top or left leave
             // the work area unchanged.
-            foreach (var shelfEdge in new[] { Native.ABE_BOTTOM, Native.ABE_RIGHT })
+            foreach (var edge in new[] { Native.ABE_BOTTOM, Native.ABE_RIGHT })
             {
                 var data = new Native.APPBARDATA
                 {
                     cbSize = Marshal.SizeOf<Native.APPBARDATA>(),
-                    uEdge = shelfEdge,
+                    uEdge = edge,
                     rc = monitor
                 };
                 var tray = (IntPtr)Native.SHAppBarMessage(ABM_GETAUTOHIDEBAREX, ref data);
                 if (tray != IntPtr.Zero && Native.GetWindowRect(tray, out var trayRect))
                 {
-                    if (shelfEdge == Native.ABE_BOTTOM &&
+                    if (edge == Native.ABE_BOTTOM &&
                         work.Bottom > monitor.Bottom - trayRect.Height)
                     {
                         // Example: monitor bottom 1080, tray rect 48 tall, work bottom 1080, so
@@ -108,7 +108,7 @@ internal static class Placement
                         // still reserves 2.
                         work.Bottom = Math.Min(work.Bottom, monitor.Bottom - Math.Max(trayRect.Height, 2));
                     }
-                    if (shelfEdge == Native.ABE_RIGHT &&
+                    if (edge == Native.ABE_RIGHT &&
                         work.Right > monitor.Right - trayRect.Width)
                     {
                         work.Right = Math.Min(work.Right, monitor.Right - Math.Max(trayRect.Width, 2));
@@ -127,28 +127,28 @@ internal static class Placement
         {
             // Rects are collected first and the work area is trimmed only after enumeration
             // finishes.
-            var shelves = new System.Collections.Generic.List<Native.RECT>();
+            var bars = new System.Collections.Generic.List<Native.RECT>();
             Native.EnumWindows((h, _) =>
             {
                 var cls = Native.ClassNameOf(h);
                 // Returning true skips this window and keeps the enumeration going.
                 if (cls != "Shell_TrayWnd" && cls != "Shell_SecondaryTrayWnd") return true;
-                if (Native.IsWindowVisible(h) && Native.GetWindowRect(h, out var rr)) shelves.Add(rr);
+                if (Native.IsWindowVisible(h) && Native.GetWindowRect(h, out var bar)) bars.Add(bar);
                 return true;
             }, IntPtr.Zero);
-            foreach (var rr in shelves)
+            foreach (var bar in bars)
             {
                 // A 2-pixel tolerance lets a bar count as spanning the edge even when it stops
                 // just short of it.
-                bool wide = rr.Left <= monitor.Left + 2 && rr.Right >= monitor.Right - 2;
-                bool tall = rr.Top <= monitor.Top + 2 && rr.Bottom >= monitor.Bottom - 2;
+                bool wide = bar.Left <= monitor.Left + 2 && bar.Right >= monitor.Right - 2;
+                bool tall = bar.Top <= monitor.Top + 2 && bar.Bottom >= monitor.Bottom - 2;
                 // Example: monitor 0..1080 and a full-width bar from 1032 to 1080 make the bottom
-                // 1032; the rr.Top > monitor.Top test rules out a rect that covers the whole
+                // 1032; the bar.Top > monitor.Top test rules out a rect that covers the whole
                 // monitor.
-                if (wide && rr.Bottom >= monitor.Bottom - 2 && rr.Top > monitor.Top && rr.Top < work.Bottom)
-                    work.Bottom = rr.Top;
-                else if (tall && rr.Right >= monitor.Right - 2 && rr.Left > monitor.Left && rr.Left < work.Right)
-                    work.Right = rr.Left;
+                if (wide && bar.Bottom >= monitor.Bottom - 2 && bar.Top > monitor.Top && bar.Top < work.Bottom)
+                    work.Bottom = bar.Top;
+                else if (tall && bar.Right >= monitor.Right - 2 && bar.Left > monitor.Left && bar.Left < work.Right)
+                    work.Right = bar.Left;
             }
         }
         catch

@@ -173,21 +173,21 @@ public sealed class EnsoView : FrameworkElement
         // always stay in the head visual.
         while ((_committed + 1) * Chunk + m.MaxLag <= head)
         {
-            var geometry = new DrawingVisual();
-            using (var dc = geometry.RenderOpen())
+            var chunk = new DrawingVisual();
+            using (var dc = chunk.RenderOpen())
             {
                 // Committed chunks are drawn unlagged, up to the chunk end, because every
                 // bristle's lagged end has already passed it.
                 DrawRange(dc, m, _committed * Chunk, (_committed + 1) * Chunk, lagged: false);
             }
             // The new chunk is inserted before _head so that _head stays last.
-            _children.Insert(_children.Count - 1, geometry);
+            _children.Insert(_children.Count - 1, chunk);
             _committed++;
         }
 
-        using var head_dc = _head.RenderOpen();
+        using var headContext = _head.RenderOpen();
         // Each bristle stops at head minus its own lag, so the outer bristles trail the centre.
-        DrawRange(head_dc, m, _committed * Chunk, head, lagged: true);
+        DrawRange(headContext, m, _committed * Chunk, head, lagged: true);
     }
 
     /// <summary>
@@ -205,12 +205,12 @@ public sealed class EnsoView : FrameworkElement
         var geometry = new StreamGeometry { FillRule = FillRule.Nonzero };
         using (var c = geometry.Open())
         {
-            var from_f = from > 0 ? from - 0.75 : 0;  //overlap, so chunks meet without a gap
+            var overlapStart = from > 0 ? from - 0.75 : 0;  //overlap, so chunks meet without a gap
             foreach (var (b, j0, j1) in m.Strips)
             {
-                // Clips the strip to the range. For example, from 24 gives from_f 23.25, and a
-                // strip 10..40 with to 36 becomes a = 23.25, e = 36.
-                var a = Math.Max(j0, from_f);
+                // Clips the strip to the range. For example, from 24 gives overlapStart 23.25, and
+                // a strip 10..40 with to 36 becomes a = 23.25, e = 36.
+                var a = Math.Max(j0, overlapStart);
                 var e = Math.Min(j1, lagged ? to - m.Lag[b] : to);
                 // Pieces shorter than a twentieth of a sample are skipped, so they add no sliver
                 // figures.
@@ -306,22 +306,22 @@ public sealed class EnsoView : FrameworkElement
                 JitterLo = new float[Bristles + Strays, n],
                 JitterHi = new float[Bristles + Strays, n]
             };
-            // For a 400x300 view at weight 0.33: half_minor is 150, b = 49.5 px, and inner = 150 -
+            // For a 400x300 view at weight 0.33: halfMinor is 150, b = 49.5 px, and inner = 150 -
             // 29.7 = 120.3. An outer bristle at full width sits about b/2 from the spine, so its
             // edge lies nominally near 145, inside the 150 half-side.
-            var half_minor = Math.Min(width, height) / 2;
-            var b = half_minor * weight;
-            var inner = half_minor - b * 0.6;  //spine radius
+            var halfMinor = Math.Min(width, height) / 2;
+            var b = halfMinor * weight;
+            var inner = halfMinor - b * 0.6;  //spine radius
             var center = new Point(width / 2, height / 2);
 
             //Two faint undulation frequencies with per-stroke phases: strokes are never identical.
-            var phase_a = rnd.NextDouble() * 6.28;
-            var phase_b = rnd.NextDouble() * 6.28;
-            var phase_typ = rnd.NextDouble() * 6.28;
-            var phase_tex = rnd.NextDouble() * 6.28;
+            var phaseA = rnd.NextDouble() * 6.28;
+            var phaseB = rnd.NextDouble() * 6.28;
+            var slowPhase = rnd.NextDouble() * 6.28;
+            var fastPhase = rnd.NextDouble() * 6.28;
             // The undulations are 0.8..1.6% and 0.4..0.8% of the spine radius.
-            var amp_a = 0.008 + rnd.NextDouble() * 0.008;
-            var amp_b = 0.004 + rnd.NextDouble() * 0.004;
+            var ampA = 0.008 + rnd.NextDouble() * 0.008;
+            var ampB = 0.004 + rnd.NextDouble() * 0.004;
 
             var u = new double[n];
             var dry = new double[n];
@@ -334,9 +334,9 @@ public sealed class EnsoView : FrameworkElement
                 var theta = (StartAngle + sweep) * Math.PI / 180;
                 // The 0.02u - 0.01 term widens the radius from 0.99 to 1.01 of inner across the
                 // sweep, so the stroke's two ends do not close on one circle.
-                var rho = inner * (1 + amp_a * Math.Sin(2 * theta + phase_a) + amp_b * Math.Sin(5 * theta + phase_b) + 0.02 * u[i] - 0.01);
+                var rho = inner * (1 + ampA * Math.Sin(2 * theta + phaseA) + ampB * Math.Sin(5 * theta + phaseB) + 0.02 * u[i] - 0.01);
                 m.P[i] = new Point(center.X + rho * Math.Cos(theta), center.Y + rho * Math.Sin(theta));
-                m.W[i] = b * Profile(u[i], phase_typ, phase_tex);
+                m.W[i] = b * Profile(u[i], slowPhase, fastPhase);
                 m.Spread[i] = Splay(u[i]);
                 dry[i] = Dryness(u[i]);
             }
@@ -374,11 +374,11 @@ public sealed class EnsoView : FrameworkElement
                 //One noise table gates the strand, and one per edge jitters it, so the two
                 //outlines of a bristle move independently.
                 var strand = NoiseTable(rnd);
-                var squeeze = NoiseTable(rnd);
-                var squeeze_bis = NoiseTable(rnd);
+                var squeezeLo = NoiseTable(rnd);
+                var squeezeHi = NoiseTable(rnd);
                 // This sets how many noise cells the strand gate crosses over the sweep: 15..27
                 // for bristles and 16..26 for strays.
-                var tex_scale = stray ? 16 + rnd.NextDouble() * 10 : 15 + rnd.NextDouble() * 12;
+                var texScale = stray ? 16 + rnd.NextDouble() * 10 : 15 + rnd.NextDouble() * 12;
                 var tex = 0.8 + rnd.NextDouble() * 0.45;
                 var at = Math.Abs(t) * 2;  //0 at center, 1 at the outermost bristle
                 // This scales the gate threshold: about 0.3 at the centre and about 2.62 at the
@@ -399,14 +399,14 @@ public sealed class EnsoView : FrameworkElement
                     var squeezed = (0.25 + 0.9 * dry[i]) * m.HalfBand[bi];
                     // u * 60 spans 60 of the table's 96 cells, so the jitter never wraps around
                     // the table.
-                    m.JitterLo[bi, i] = (float)((Noise(squeeze, u[i] * 60) - 0.5) * squeezed);
-                    m.JitterHi[bi, i] = (float)((Noise(squeeze_bis, u[i] * 60) - 0.5) * squeezed);
+                    m.JitterLo[bi, i] = (float)((Noise(squeezeLo, u[i] * 60) - 0.5) * squeezed);
+                    m.JitterHi[bi, i] = (float)((Noise(squeezeHi, u[i] * 60) - 0.5) * squeezed);
 
                     //Where the gate closes, the kept section ends, so a dry gap breaks the
                     //bristle into separate strips instead of one long ribbon.
                     var grip = stray
-                        ? m.Spread[i] > 0.12 && Noise(strand, u[i] * tex_scale) > 0.7 - m.Spread[i] * 0.35 && u[i] < bare
-                        : Noise(strand, u[i] * tex_scale) > dry[i] * clean * tex && u[i] < bare;
+                        ? m.Spread[i] > 0.12 && Noise(strand, u[i] * texScale) > 0.7 - m.Spread[i] * 0.35 && u[i] < bare
+                        : Noise(strand, u[i] * texScale) > dry[i] * clean * tex && u[i] < bare;
 
                     // Strays print only where Spread exceeds 0.12, which happens near the middle
                     // and the end, and they pass the gate more easily as Spread grows.
@@ -454,9 +454,9 @@ public sealed class EnsoView : FrameworkElement
             var rng = new Random(seed ^ 0x5EED);
             // This is the arc length of one body sample in pixels, about 1.86 px when inner is
             // 120.3.
-            var body_speed = inner * BodySweep * Math.PI / 180 / 339;
+            var bodySpeed = inner * BodySweep * Math.PI / 180 / 339;
             // This is half a brush width in samples, about 13.3 in the 400x300 example.
-            var block = 0.5 * b / body_speed;
+            var block = 0.5 * b / bodySpeed;
             m.Lag = new double[Bristles + Strays];
             for (var bi = 0; bi < Bristles + Strays; bi++)
             {
@@ -532,7 +532,7 @@ public sealed class EnsoView : FrameworkElement
         //Brush width along the round: it swells in quickly at the start, with a small lift just
         //after the onset, a dip around the middle, two faint sine wobbles, and eases off toward
         //the end.
-        private static double Profile(double u, double p3, double p4)
+        private static double Profile(double u, double slowPhase, double fastPhase)
         {
             // onset rises along a quarter circle over u 0..0.035 and is floored at 0.03, so the
             // first sample still has width. facet takes 38% off around u 0.45, and stall halves
@@ -540,7 +540,7 @@ public sealed class EnsoView : FrameworkElement
             var range = Math.Min(u / 0.035, 1);
             var onset = Math.Sqrt(1 - (1 - range) * (1 - range));
             var lift = 0.12 * Bump(u, 0.045, 0.03);
-            var facet = 1 - 0.38 * Bump(u, 0.45, 0.15) + 0.04 * Math.Sin(u * 17 + p3) + 0.025 * Math.Sin(u * 41 + p4);
+            var facet = 1 - 0.38 * Bump(u, 0.45, 0.15) + 0.04 * Math.Sin(u * 17 + slowPhase) + 0.025 * Math.Sin(u * 41 + fastPhase);
             var stall = 1 - 0.5 * SmoothStep(0.84, 1, u);  //hand pressure easing off toward the end
             return Math.Max(0.03, onset) * (1 + lift) * facet * stall;
         }
