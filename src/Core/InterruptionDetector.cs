@@ -120,9 +120,7 @@ internal static class InterruptionDetector
     {
         try
         {
-            const ulong state = 0x0D83063EA3BF1C75ul;
-
-            ulong name = state;
+            ulong name = 0x0D83063EA3BF1C75ul;
             uint changeStamp = 4;
             // Only a zero status with a nonzero decoded value reports focus assist as on.
             if (NtQueryWnfStateData(ref name, IntPtr.Zero, IntPtr.Zero,

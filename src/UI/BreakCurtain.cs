@@ -252,9 +252,8 @@ public partial class BreakCurtain : Window
         // elsewhere.
         Layout(dipW);
         Subline.Opacity = SublineOpacity;
-        var root = Root;
         Content = null;
-        return root;
+        return Root;
     }
 
     private static void Animate(IAnimatable target, DependencyProperty dp, double to, int ms,

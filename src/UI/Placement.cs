@@ -43,11 +43,11 @@ internal static class Placement
     }
 
     /// <summary>The lead monitor first, followed by every other monitor.</summary>
-    public static System.Collections.Generic.List<MonitorArea> AllMonitors(MonitorArea lead)
+    public static List<MonitorArea> AllMonitors(MonitorArea lead)
     {
         // The lead goes in first, and the callback skips its handle, so it appears exactly once
         // and at the head of the list.
-        var all = new System.Collections.Generic.List<MonitorArea> { lead };
+        var all = new List<MonitorArea> { lead };
         // If enumeration throws, the monitors added so far are returned, which always includes the
         // lead.
         try
@@ -127,7 +127,7 @@ internal static class Placement
         {
             // Rects are collected first and the work area is trimmed only after enumeration
             // finishes.
-            var bars = new System.Collections.Generic.List<Native.RECT>();
+            var bars = new List<Native.RECT>();
             Native.EnumWindows((h, _) =>
             {
                 var cls = Native.ClassNameOf(h);

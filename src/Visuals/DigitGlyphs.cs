@@ -159,29 +159,29 @@ public static class DigitGlyphs
 
         // The figure is the skeleton outlined with the digit pen, scaled horizontally
         // by Contrast and shifted so the pen's half-width lies inside the origin.
-        var pen = new System.Windows.Media.Pen(Brushes.Black, Stroke)
+        var pen = new Pen(Brushes.Black, Stroke)
         {
-            StartLineCap = System.Windows.Media.PenLineCap.Flat,
-            EndLineCap = System.Windows.Media.PenLineCap.Flat,
-            LineJoin = System.Windows.Media.PenLineJoin.Miter,
+            StartLineCap = PenLineCap.Flat,
+            EndLineCap = PenLineCap.Flat,
+            LineJoin = PenLineJoin.Miter,
             MiterLimit = 2.0,
         };
         // Widening gives the pen's area. The Nonzero rule merges self-overlaps, where strokes
         // cross or figures touch, and outlining then reduces that area to a single boundary.
         var filled = sk.ToGeometry()
-                        .GetWidenedPathGeometry(pen, 0.02, System.Windows.Media.ToleranceType.Absolute);
-        filled.FillRule = System.Windows.Media.FillRule.Nonzero;
-        var outlined = filled.GetOutlinedPathGeometry(0.02, System.Windows.Media.ToleranceType.Absolute);
+                        .GetWidenedPathGeometry(pen, 0.02, ToleranceType.Absolute);
+        filled.FillRule = FillRule.Nonzero;
+        var outlined = filled.GetOutlinedPathGeometry(0.02, ToleranceType.Absolute);
         // The pen reaches 9.5 past the skeleton on each side; after scaling, the left edge sits at
         // −9.5×1.17 = −11.115. Translating by inset and half moves the ink's top-left to the
         // origin. The advance becomes, for example, 96 + 19×1.17 = 118.23.
         const double half = Stroke / 2, inset = half * Contrast;
-        var transform = new System.Windows.Media.TransformGroup();
-        transform.Children.Add(new System.Windows.Media.ScaleTransform(Contrast, 1));
-        transform.Children.Add(new System.Windows.Media.TranslateTransform(inset, half));
+        var transform = new TransformGroup();
+        transform.Children.Add(new ScaleTransform(Contrast, 1));
+        transform.Children.Add(new TranslateTransform(inset, half));
         outlined.Transform = transform;
         // The cache holds this frozen PathGeometry, so one instance is shared by every caller.
-        var frozen = System.Windows.Media.PathGeometry.CreateFromGeometry(outlined);
+        var frozen = PathGeometry.CreateFromGeometry(outlined);
         frozen.Freeze();
         return new DigitGlyph(frozen, advance + Stroke * Contrast);
     }
